@@ -216,7 +216,7 @@ namespace V14SP1Importer
                 PlcBlockGroup importLoc = rootFolder as PlcBlockGroup;
                 if (foldersHierarchy.Length > 2)
                 {
-                    foreach (string folderName in foldersHierarchy.Skip(1).Skip(-1).ToArray())
+                    foreach (string folderName in foldersHierarchy.Skip(1).Take(foldersHierarchy.Length - 2).ToArray())
                     {
                         PlcBlockGroup caughtGroup = null;
                         foreach (PlcBlockGroup group in importLoc.Groups)
@@ -273,7 +273,7 @@ namespace V14SP1Importer
 
                 if (foldersHierarchy.Length > 2)
                 {
-                    foreach (string folderName in foldersHierarchy.Skip(1).Skip(-1).ToArray())
+                    foreach (string folderName in foldersHierarchy.Skip(1).Take(foldersHierarchy.Length - 2).ToArray())
                     {
                         PlcTagTableUserGroup caughtGroup = null;
                         foreach (PlcTagTableUserGroup group in importLoc.Groups)
@@ -303,7 +303,7 @@ namespace V14SP1Importer
 
                 if (foldersHierarchy.Length > 2)
                 {
-                    foreach (string folderName in foldersHierarchy.Skip(1).Skip(-1).ToArray())
+                    foreach (string folderName in foldersHierarchy.Skip(1).Take(foldersHierarchy.Length - 2).ToArray())
                     {
                         PlcTypeUserGroup caughtGroup = null;
                         foreach (PlcTypeUserGroup group in importLoc.Groups)

@@ -1,0 +1,9 @@
+namespace GenericUnits
+{
+    public enum UnitType
+    {
+        UDT,
+        TagTable,
+        CodeBlock
+    }
+}
