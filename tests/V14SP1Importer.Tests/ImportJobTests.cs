@@ -114,12 +114,15 @@ namespace V14SP1Importer.Tests
             string export = WriteExport("Program blocks/Motor.xml", "<Document>\n  <SW.Blocks.FB ID=\"0\">\n    <AttributeList>\n"
                 + "      <Comment>start & stop</Comment>\n      <Name>FB_Motor</Name>\n      <Number>7</Number>\n"
                 + "      <ProgrammingLanguage>LAD</ProgrammingLanguage>\n    </AttributeList>\n  </SW.Blocks.FB>\n</Document>\n");
+            File.WriteAllText(Path.Combine(export, "Program blocks/Clamp.xml"), File.ReadAllText(Path.Combine(export, "Program blocks/Motor.xml"))
+                .Replace("FB", "FC").Replace("Motor", "Clamp").Replace("LAD", "SCL"));
+            File.WriteAllText(Path.Combine(export, "Program blocks/Clamp.scl"), "FUNCTION \"FC_Clamp\" : Void\nBEGIN\nEND_FUNCTION\n");
 
             (int exitCode, string output) = Run(true, project, "PLC_1", export);
 
             Assert.Equal(1, exitCode);
             Assert.Contains("generate a temporary stub for block FB_Motor (FB7)", output);
-            Assert.Contains("1 of 1 units failed to import: Program blocks/Motor.xml", output);
+            Assert.Contains("2 of 2 units failed to import: Program blocks/Clamp.xml, Program blocks/Motor.xml", output);
             Assert.Equal("FB_Motor", Names(project, "//BlockGroup/Block[@Type='FB'][@Number='7'][@ProgrammingLanguage='LAD_CLASSIC']"));
         }
 

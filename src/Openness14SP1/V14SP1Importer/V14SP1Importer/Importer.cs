@@ -202,6 +202,7 @@ namespace V14SP1Importer
             catch (Exception ex)
             {
                 OutputFormatter.OutputException(ex);
+                return false;
             }
 
             return true;
