@@ -11,7 +11,7 @@ namespace V14SP1Importer
     {
         static void Main(string[] args)
         {
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OpennessV14SP1Resolver);
+            AppDomain.CurrentDomain.AssemblyResolve += OpennessV14SP1Resolver;
 
             GenericDefaultEntryPoint.NoCrashReportOnFailure();
             DefaultEntryPoint.Main(args, new Importer(), new Resolver());
@@ -19,20 +19,17 @@ namespace V14SP1Importer
 
         private static Assembly OpennessV14SP1Resolver(object sender, ResolveEventArgs args)
         {
-            int last = args.Name.IndexOf(',');
-            if (last == -1)
+            int comma = args.Name.IndexOf(',');
+            if (comma == -1)
                 return null;
 
-            string resolved_assembly = args.Name.Substring(0, last);
-            RegistryKey testKey = Registry.LocalMachine.OpenSubKey(
+            string assemblyName = args.Name.Substring(0, comma);
+            RegistryKey opennessKey = Registry.LocalMachine.OpenSubKey(
                 "SOFTWARE\\Siemens\\Automation\\Openness\\14.0\\PublicAPI\\14.0.1.0");
-            Object obtainedKey = testKey != null ? testKey.GetValue(resolved_assembly) : null;
-            if (obtainedKey != null)
+            Object keyValue = opennessKey != null ? opennessKey.GetValue(assemblyName) : null;
+            if (keyValue != null)
             {
-                string keyValue = obtainedKey.ToString();
-                string relativePath = keyValue;
-
-                string assemblyFile = Path.GetFullPath(relativePath);
+                string assemblyFile = Path.GetFullPath(keyValue.ToString());
                 if (File.Exists(assemblyFile))
                 {
                     return Assembly.LoadFrom(assemblyFile);
