@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Globalization;
 
 using GenericUnits.CodeProcessors;
@@ -22,7 +23,7 @@ using Siemens.Engineering.SW.ExternalSources;
 
 namespace V14SP1Importer
 {
-    class Importer : GenericUnits.CodeImporters.GenericImporter
+    class Importer : GenericImporter
     {
         private TiaPortal TiaInstance;
         List<PlcSoftware> RealDevices;
@@ -92,33 +93,33 @@ namespace V14SP1Importer
         protected BlockInfo ExtractBlockInfo(string XmlPath)
         {
             BlockInfo info = new BlockInfo();
-            using (StreamReader file = new System.IO.StreamReader(XmlPath))
+            using (StreamReader file = new StreamReader(XmlPath))
             {
                 string line = null;
                 while ((line = file.ReadLine()) != null)
                 {
                     if (line.Contains("</SW.Blocks."))
                     {
-                        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"</SW.Blocks.([A-Za-z]+)>");
-                        System.Text.RegularExpressions.Match match = rx.Match(line);
+                        Regex rx = new Regex(@"</SW.Blocks.([A-Za-z]+)>");
+                        Match match = rx.Match(line);
                         info.Type = match.Value.Replace("</SW.Blocks.", "").Replace(">", "");
                     }
                     else if (line.Contains("<Name>"))
                     {
-                        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"<Name>(.+)</Name>");
-                        System.Text.RegularExpressions.Match match = rx.Match(line);
+                        Regex rx = new Regex(@"<Name>(.+)</Name>");
+                        Match match = rx.Match(line);
                         info.Name = match.Value.Replace("<Name>", "").Replace("</Name>", "");
                     }
                     else if (line.Contains("<Number>"))
                     {
-                        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"<Number>([0-9]+)</Number>");
-                        System.Text.RegularExpressions.Match match = rx.Match(line);
+                        Regex rx = new Regex(@"<Number>([0-9]+)</Number>");
+                        Match match = rx.Match(line);
                         info.Number = match.Value.Replace("<Number>", "").Replace("</Number>", "");
                     }
                     else if (line.Contains("<ProgrammingLanguage>"))
                     {
-                        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"<ProgrammingLanguage>(.+)</ProgrammingLanguage>");
-                        System.Text.RegularExpressions.Match match = rx.Match(line);
+                        Regex rx = new Regex(@"<ProgrammingLanguage>(.+)</ProgrammingLanguage>");
+                        Match match = rx.Match(line);
                         info.ProgrammingLanguage = match.Value.Replace("<ProgrammingLanguage>", "").Replace("</ProgrammingLanguage>", "");
                     }
                 }
@@ -148,7 +149,7 @@ namespace V14SP1Importer
                     .Replace("{{Name}}", info.Name);
 
                 string stubFile = xmlFilePath + ".dummy.xml";
-                System.IO.File.WriteAllText(stubFile, stub);
+                File.WriteAllText(stubFile, stub);
                 OutputFormatter.OutputProgressIndication("Importation failure, generate a temporary stub for block " + info.Name + " (" + info.Type + info.Number + ")");
                 try
                 {
@@ -184,9 +185,8 @@ namespace V14SP1Importer
             }
 
             Encoding iso = Encoding.GetEncoding("ISO-8859-1");
-            Encoding utf8 = Encoding.UTF8;
             byte[] utfBytes = File.ReadAllBytes(sclFilePath);
-            byte[] isoBytes = Encoding.Convert(utf8, iso, utfBytes);
+            byte[] isoBytes = Encoding.Convert(Encoding.UTF8, iso, utfBytes);
             File.WriteAllBytes(sclFilePath + ".iso.SCL", isoBytes);
 
             externRef = sources.CreateFromFile(Path.GetFileName(sclFilePath), sclFilePath + ".iso.SCL");
@@ -396,13 +396,12 @@ namespace V14SP1Importer
 
         public static String GetOpennessSetupFolder()
         {
-            RegistryKey testKey = Registry.LocalMachine.OpenSubKey(
+            RegistryKey opennessKey = Registry.LocalMachine.OpenSubKey(
                 "SOFTWARE\\Siemens\\Automation\\Openness\\14.0\\PublicAPI\\14.0.1.0");
-            if (testKey == null)
+            if (opennessKey == null)
                 return null;
 
-            string fullPath = Path.GetDirectoryName(testKey.GetValue("Siemens.Engineering").ToString());
-            return fullPath;
+            return Path.GetDirectoryName(opennessKey.GetValue("Siemens.Engineering").ToString());
         }
 
         protected override String GetOpennessSetupFolderImplementation()
